@@ -429,11 +429,11 @@ namespace FenbeTix
         }
 
         private static RowDefinition Row(GridLength height) { return new RowDefinition { Height = height }; }
-        private static TextBlock Label(string text, double size, FontWeight weight, Color color)
+        internal static TextBlock Label(string text, double size, FontWeight weight, Color color)
         {
             return new TextBlock { Text = text, FontFamily = new FontFamily("Microsoft YaHei UI"), FontSize = size, FontWeight = weight, Foreground = new SolidColorBrush(color) };
         }
-        private static TextBox TextBox(string text, double size)
+        internal static TextBox TextBox(string text, double size)
         {
             return new TextBox
             {
@@ -448,7 +448,7 @@ namespace FenbeTix
                 VerticalContentAlignment = VerticalAlignment.Center
             };
         }
-        private static Button SmallButton(string text, double width)
+        internal static Button SmallButton(string text, double width)
         {
             return new Button
             {

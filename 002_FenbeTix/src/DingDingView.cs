@@ -443,6 +443,122 @@ namespace FenbeTix
         }
     }
 
+    // Windows 内置 PDF 引擎（Windows.Data.Pdf，WinRT），PdfService 首选
+
+    public static class WindowsPdfRenderer
+    {
+        // Worked out once. Under Mono, and on Windows before 8.1, the WinRT type does not resolve.
+        private static readonly Lazy<bool> Available = new Lazy<bool>(() =>
+        {
+            try { return Type.GetType("Windows.Data.Pdf.PdfDocument, Windows.Data.Pdf, ContentType=WindowsRuntime") != null; }
+            catch { return false; }
+        });
+
+        public static bool IsAvailable { get { return Available.Value; } }
+
+        /// <summary>
+        /// Blocks the calling thread until the document is open, so it must not run on the UI
+        /// thread; PdfService calls it on a pool thread.
+        /// </summary>
+        public static WindowsPdfDocument Load(string path)
+        {
+            try
+            {
+                StorageFile file = Wait(StorageFile.GetFileFromPathAsync(path));
+                return new WindowsPdfDocument(Wait(PdfDocument.LoadFromFileAsync(file)));
+            }
+            catch (Exception ex)
+            {
+                throw new InvalidDataException("PDF 打开失败（" + ex.Message + "）。文件可能已损坏或被加密。", ex);
+            }
+        }
+
+        // No AsTask here: wait for the Completed handler, then GetResults returns the result or
+        // throws the operation's error.
+        internal static T Wait<T>(Windows.Foundation.IAsyncOperation<T> operation)
+        {
+            using (var done = new System.Threading.ManualResetEventSlim())
+            {
+                operation.Completed = delegate { done.Set(); };
+                done.Wait();
+            }
+            return operation.GetResults();
+        }
+
+        internal static void Wait(Windows.Foundation.IAsyncAction action)
+        {
+            using (var done = new System.Threading.ManualResetEventSlim())
+            {
+                action.Completed = delegate { done.Set(); };
+                done.Wait();
+            }
+            action.GetResults();
+        }
+    }
+
+    public sealed class WindowsPdfDocument : IDisposable
+    {
+        private PdfDocument _document;
+
+        public int PageCount { get; private set; }
+
+        internal WindowsPdfDocument(PdfDocument document)
+        {
+            _document = document;
+            PageCount = (int)document.PageCount;
+        }
+
+        /// <summary>
+        /// The size is in the engine's own units (PdfPage.Size), which PdfService passes through
+        /// unscaled.
+        /// </summary>
+        public PdfPageInfo GetPageInfo(int pageIndex)
+        {
+            if (_document == null) throw new ObjectDisposedException("WindowsPdfDocument");
+            using (PdfPage page = _document.GetPage((uint)pageIndex))
+            {
+                // Read through reflection: the projected Windows.Foundation.Size lives in
+                // System.Runtime.WindowsRuntime, which Windows provides at run time only.
+                dynamic size = typeof(PdfPage).GetProperty("Size").GetValue(page);
+                return new PdfPageInfo(size.Width, size.Height);
+            }
+        }
+
+        public BitmapSource RenderPage(int pageIndex, int targetWidth)
+        {
+            if (_document == null) throw new ObjectDisposedException("WindowsPdfDocument");
+            if (targetWidth < 32) targetWidth = 32;
+            if (targetWidth > 5000) targetWidth = 5000;
+            using (PdfPage page = _document.GetPage((uint)pageIndex))
+            using (InMemoryRandomAccessStream stream = new InMemoryRandomAccessStream())
+            {
+                // The height follows the page's aspect ratio; the options' default background is
+                // white.
+                PdfPageRenderOptions options = new PdfPageRenderOptions { DestinationWidth = (uint)targetWidth };
+                WindowsPdfRenderer.Wait(page.RenderToStreamAsync(stream, options));
+                byte[] bytes = new byte[stream.Size];
+                using (DataReader reader = new DataReader(stream.GetInputStreamAt(0)))
+                {
+                    WindowsPdfRenderer.Wait(reader.LoadAsync((uint)stream.Size));
+                    reader.ReadBytes(bytes);
+                }
+                BitmapImage bitmap = new BitmapImage();
+                bitmap.BeginInit();
+                bitmap.StreamSource = new MemoryStream(bytes);
+                bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                bitmap.EndInit();
+                // Frozen so it can be handed from the rendering thread to the UI thread.
+                bitmap.Freeze();
+                return bitmap;
+            }
+        }
+
+        public void Dispose()
+        {
+            _document = null;
+        }
+    }
+
     public class PdfPageInfo
     {
         public double Width { get; private set; }

@@ -492,4 +492,31 @@ namespace FenbeTix
             return bmp;
         }
     }
+
+    // ---- TGA encoder (uncompressed 32-bit BGRA, top-left origin) -----------
+
+    public static class TgaWriter
+    {
+        public static void Save(BitmapSource bitmap, string path)
+        {
+            int width = bitmap.PixelWidth, height = bitmap.PixelHeight;
+            // The header stores each side in 16 bits.
+            if (width > 65535 || height > 65535) throw new InvalidDataException("TGA 尺寸不能超过 65535 像素。");
+            BitmapSource source = bitmap.Format == PixelFormats.Bgra32 ? bitmap : new FormatConvertedBitmap(bitmap, PixelFormats.Bgra32, null, 0);
+            var px = new byte[(long)width * height * 4];
+            source.CopyPixels(px, width * 4, 0);
+            var head = new byte[18];
+            head[2] = 2; // uncompressed true colour
+            head[12] = (byte)width; head[13] = (byte)(width >> 8);
+            head[14] = (byte)height; head[15] = (byte)(height >> 8);
+            head[16] = 32;
+            // 8 alpha bits, plus 0x20 so rows run from the top, in the same order as px.
+            head[17] = 0x28;
+            using (var fs = new FileStream(path, FileMode.Create, FileAccess.Write))
+            {
+                fs.Write(head, 0, head.Length);
+                fs.Write(px, 0, px.Length);
+            }
+        }
+    }
 }
