@@ -285,6 +285,7 @@ namespace FenbeTix
 
         private void WireEvents()
         {
+            Window.SourceInitialized += OnSourceInitialized;
             Window.Loaded += OnWindowLoaded;
             Window.Closing += OnWindowClosing;
             // While in fit mode, any window or viewport resize refits the image.
