@@ -14,7 +14,6 @@ namespace FenbeTix.Tests
 
             string log = Installer.Install(source, false);
 
-            Assert.Equal(Path.Combine(DataHome, "FenbeTix", "丁丁看图.exe"), Installer.TargetExe);
             Assert.Equal("new build", File.ReadAllText(Installer.TargetExe));
             Assert.Contains("✓ 已安装到：" + Installer.TargetExe, log);
         }

@@ -71,6 +71,17 @@ namespace FenbeTix.Tests
         }
 
         [Fact]
+        public void AddRecentKeepsGoingWhenTheSettingsCannotBeWritten()
+        {
+            // A file where the data folder should be: nothing can be saved there.
+            File.WriteAllText(AppInfo.DataDirectory, "");
+            AppSettings settings = SettingsStore.Load();
+
+            SettingsStore.AddRecent("a.png");
+            Assert.Equal(new[] { "a.png" }, settings.RecentFiles);
+        }
+
+        [Fact]
         public void UnreadableFileGivesDefaults()
         {
             Directory.CreateDirectory(AppInfo.DataDirectory);
