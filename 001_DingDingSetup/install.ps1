@@ -26,8 +26,9 @@ $target = [FenbeTix.Installer]::TargetDirectory
 $exe = [FenbeTix.Installer]::TargetExe
 
 try {
-    Copy-Item -LiteralPath $Guide -Destination (Join-Path $target '使用说明.txt') -Force -ErrorAction Stop
-    [Console]::WriteLine('✓ 已复制使用说明：' + (Join-Path $target '使用说明.txt'))
+    $guideTarget = Join-Path $target '使用说明.txt'
+    Copy-Item -LiteralPath $Guide -Destination $guideTarget -Force -ErrorAction Stop
+    [Console]::WriteLine('✓ 已复制使用说明：' + $guideTarget)
 }
 catch {
     [Console]::WriteLine('! 复制使用说明失败：' + $_.Exception.Message)
