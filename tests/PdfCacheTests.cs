@@ -45,5 +45,25 @@ namespace FenbeTix.Tests
             Assert.Null(PdfService.ReadCachedMeta(pdf));
             Assert.Equal(Path.Combine(PdfService.FolderFor(pdf), "p2@190.png"), PdfService.PageFile(pdf, 2, 190));
         }
+
+        [Fact]
+        public void EachPdfKeepsItsOwnFolderWhenTheCacheCannotBeCreated()
+        {
+            // A file where the cache folder should be sends FolderFor to its temp fallback.
+            File.WriteAllText(Path.Combine(PdfService.BaseDir, "Cache"), "");
+            string first = WriteFile("first.pdf", "%PDF-1.4"), second = WriteFile("second.pdf", "%PDF-1.4 other");
+            try
+            {
+                PdfService.WriteCachedMeta(first, 4, 816, 1056);
+                Assert.NotEqual(PdfService.FolderFor(first), PdfService.FolderFor(second));
+                Assert.Null(PdfService.ReadCachedMeta(second));
+                Assert.Equal(4, PdfService.ReadCachedMeta(first).PageCount);
+            }
+            finally
+            {
+                Directory.Delete(PdfService.FolderFor(first), true);
+                Directory.Delete(PdfService.FolderFor(second), true);
+            }
+        }
     }
 }

@@ -51,6 +51,9 @@ namespace FenbeTix
 
         public static string FolderFor(string pdfPath)
         {
+            // The fallback folders below take the same hashed name, so a PDF keeps its own folder
+            // when only the cache folder cannot be created; without file info it is "misc".
+            string name = "misc";
             try
             {
                 FileInfo fi = new FileInfo(pdfPath);
@@ -65,7 +68,8 @@ namespace FenbeTix
                     foreach (byte b in hash) sb.Append(b.ToString("x2"));
                     // Only the first 20 hex characters, which are the first 10 bytes of the SHA-1,
                     // name the folder.
-                    string dir = Path.Combine(CacheDir, sb.ToString().Substring(0, 20));
+                    name = sb.ToString().Substring(0, 20);
+                    string dir = Path.Combine(CacheDir, name);
                     Directory.CreateDirectory(dir);
                     return dir;
                 }
@@ -74,13 +78,13 @@ namespace FenbeTix
             {
                 try
                 {
-                    string fallback = Path.Combine(Path.GetTempPath(), "FenbeTix", "Cache", "pdf", "misc");
+                    string fallback = Path.Combine(Path.GetTempPath(), "FenbeTix", "Cache", "pdf", name);
                     Directory.CreateDirectory(fallback);
                     return fallback;
                 }
                 catch
                 {
-                    string fallback = Path.Combine(BaseDir, "Cache", "pdf", "misc");
+                    string fallback = Path.Combine(BaseDir, "Cache", "pdf", name);
                     Directory.CreateDirectory(fallback);
                     return fallback;
                 }
