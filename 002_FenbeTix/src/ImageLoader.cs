@@ -139,10 +139,10 @@ namespace FenbeTix
                 // Inside a TransformGroup, children apply in order, so the mirror happens before
                 // the rotation.
                 case 5: tg.Children.Add(new ScaleTransform(-1, 1));
-                        tg.Children.Add(new RotateTransform(90)); break;
+                        tg.Children.Add(new RotateTransform(270)); break;
                 case 6: tg.Children.Add(new RotateTransform(90)); break;
                 case 7: tg.Children.Add(new ScaleTransform(-1, 1));
-                        tg.Children.Add(new RotateTransform(270)); break;
+                        tg.Children.Add(new RotateTransform(90)); break;
                 case 8: tg.Children.Add(new RotateTransform(270)); break;
                 default: return src;
             }
@@ -327,10 +327,10 @@ namespace FenbeTix
             if (o is ulong)
             {
                 ulong u = (ulong)o;
-                // An EXIF rational comes back packed into a ulong, with the numerator in the high
-                // 32 bits and the denominator in the low 32. A zero denominator yields an empty
+                // An EXIF rational comes back packed into a ulong, with the numerator in the low
+                // 32 bits and the denominator in the high 32. A zero denominator yields an empty
                 // string, so that field is left out.
-                uint num = (uint)(u >> 32), den = (uint)(u & 0xFFFFFFFF);
+                uint num = (uint)(u & 0xFFFFFFFF), den = (uint)(u >> 32);
                 if (den == 0) return "";
                 double v = (double)num / den;
                 // Values between 0 and 1 are shown as a fraction, the way exposure times usually
@@ -440,7 +440,7 @@ namespace FenbeTix
                     byte v = pix[0]; byte a = pixelBytes >= 2 ? pix[1] : (byte)255;
                     px[o] = v; px[o + 1] = v; px[o + 2] = v; px[o + 3] = a;
                 }
-                else if (bpp == 16)
+                else if (bpp == 15 || bpp == 16)
                 {
                     int w = pix[0] | (pix[1] << 8);
                     // The 5-bit channels are widened to 0..255 by scaling with 255/31. Example: 31
