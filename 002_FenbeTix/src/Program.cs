@@ -538,6 +538,8 @@ namespace FenbeTix
                     _files.Clear();
                     _files.AddRange(EnumerateFiles(dir));
                     _folder = dir;
+                    // The sidebar still lists the old folder, so it is rebuilt below.
+                    _thumbsMode = "";
                     // A folder with no supported visible files still keeps the opened file as the
                     // only entry.
                     if (_files.Count == 0) _files.Add(path);
@@ -1660,6 +1662,8 @@ namespace FenbeTix
             _rotation = 0;
             _flipH = false;
             _pdfPage = 1;
+            // A page still rendering for the previous PDF is now stale.
+            _pdfRenderPageVersion++;
             _fitMode = true;
             _fitWidth = true;
             _imageTranslate.X = 0;
@@ -1828,7 +1832,8 @@ namespace FenbeTix
                 if (cached) bmp = LoadBitmapFile(file);
                 else
                 {
-                    var cts = new CancellationTokenSource();
+                    // Tied to the document's token, so opening another file cancels this render.
+                    var cts = _pdfCts;
                     PdfRunResult res = await PdfService.RenderPageAsync(_currentPath, page, _pdfWidth, cts.Token);
                     // Checked again after the render await; a newer page request or a switch away
                     // from PDF drops this bitmap.
