@@ -171,9 +171,12 @@ namespace FenbeTix
                 double workH = (info.rcWork.Bottom - info.rcWork.Top) / scale;
                 // The window is shrunk to leave a 24-unit margin inside the work area, but never
                 // below MinWidth or MinHeight. It may therefore still overflow on a small screen.
-                if (window.Width > workW - 24) window.Width = Math.Max(window.MinWidth, workW - 24);
-                if (window.Height > workH - 24) window.Height = Math.Max(window.MinHeight, workH - 24);
-                double wpx = window.Width * scale, hpx = window.Height * scale;
+                // A size that was never set is not-a-number, so the laid-out size stands in for it.
+                double width = double.IsNaN(window.Width) ? window.ActualWidth : window.Width;
+                double height = double.IsNaN(window.Height) ? window.ActualHeight : window.Height;
+                if (width > workW - 24) window.Width = width = Math.Max(window.MinWidth, workW - 24);
+                if (height > workH - 24) window.Height = height = Math.Max(window.MinHeight, workH - 24);
+                double wpx = width * scale, hpx = height * scale;
                 // Centering uses the work area (excluding the taskbar) in pixels, and the result
                 // is rounded to a whole pixel before being converted back to units.
                 int x = info.rcWork.Left + (int)Math.Round((info.rcWork.Right - info.rcWork.Left - wpx) / 2);
