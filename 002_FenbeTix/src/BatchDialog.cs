@@ -368,13 +368,14 @@ namespace FenbeTix
                         // This is a fresh local on each pass, so every queued progress update
                         // shows its own count rather than the loop's final index.
                         int completed = index + 1;
-                        // BeginInvoke posts the update without blocking the worker. Background
-                        // priority lets input and rendering run before it.
+                        // BeginInvoke posts the update without blocking the worker. Normal
+                        // priority, the same as the await continuation's, keeps every update
+                        // ahead of the final status that the continuation sets.
                         _window.Dispatcher.BeginInvoke(new Action(delegate
                         {
                             _progress.Value = completed * 100.0 / files.Count;
                             _status.Text = "已完成 " + completed + " / " + files.Count;
-                        }), System.Windows.Threading.DispatcherPriority.Background);
+                        }), System.Windows.Threading.DispatcherPriority.Normal);
                     }
                     return bag;
                 }, token);
