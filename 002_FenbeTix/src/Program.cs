@@ -1833,8 +1833,7 @@ namespace FenbeTix
                 else
                 {
                     // Tied to the document's token, so opening another file cancels this render.
-                    var cts = _pdfCts;
-                    PdfRunResult res = await PdfService.RenderPageAsync(_currentPath, page, _pdfWidth, cts.Token);
+                    PdfRunResult res = await PdfService.RenderPageAsync(_currentPath, page, _pdfWidth, _pdfCts.Token);
                     // Checked again after the render await; a newer page request or a switch away
                     // from PDF drops this bitmap.
                     if (token != _pdfRenderPageVersion || !_isPdf) return;
