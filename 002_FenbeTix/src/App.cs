@@ -1,9 +1,7 @@
 using System;
 using System.IO;
-using System.Security.Principal;
 using System.Text;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Markup;
 
 namespace FenbeTix

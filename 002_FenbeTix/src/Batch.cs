@@ -1,6 +1,4 @@
-using System.IO;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media;
 
 namespace FenbeTix

@@ -1,37 +1,17 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
-using System.IO.Compression;
-using System.Linq;
 using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.WindowsRuntime;
-using System.Security.Cryptography;
 using System.Text;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
-using System.Windows.Documents;
-using System.Windows.Shapes;
-using System.Windows.Threading;
-using System.Windows.Controls.Primitives;
 using Windows.Data.Pdf;
 using Windows.Storage;
 using Windows.Storage.Streams;
-using System.Windows.Media.Effects;
-using System.Windows.Input.Manipulations;
 using System.Windows.Interop;
-using System.Windows.Input.StylusPlugIns;
 using PathIO = System.IO.Path;
-using WinFormsDialogResult = System.Windows.Forms.DialogResult;
-using WinFormsFolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
-using WinFormsKeys = System.Windows.Forms.Keys;
-using WinFormsSendKeys = System.Windows.Forms.SendKeys;
-using WinFormsSaveFileDialog = System.Windows.Forms.SaveFileDialog;
-using System.Runtime.CompilerServices;
 
 namespace FenbeTix
 {

@@ -2,19 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
-using System.Windows.Shapes;
-using System.Windows.Threading;
-using Application = System.Windows.Application;
-using Point = System.Windows.Point;
 using Path = System.IO.Path;
-using Brushes = System.Windows.Media.Brushes;
-using WinForms = System.Windows.Forms;
 
 namespace FenbeTix
 {
