@@ -88,7 +88,7 @@ namespace FenbeTix
             };
             _list = new ListBox
             {
-                Background = System.Windows.Media.Brushes.Transparent,
+                Background = Brushes.Transparent,
                 BorderThickness = new Thickness(0),
                 Foreground = new SolidColorBrush(Color.FromRgb(221, 234, 248)),
                 ItemsSource = _items,

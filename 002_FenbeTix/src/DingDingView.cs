@@ -11,7 +11,6 @@ using Windows.Data.Pdf;
 using Windows.Storage;
 using Windows.Storage.Streams;
 using System.Windows.Interop;
-using PathIO = System.IO.Path;
 
 namespace FenbeTix
 {
@@ -273,7 +272,7 @@ namespace FenbeTix
             {
                 try
                 {
-                    string path = PathIO.Combine(System.AppDomain.CurrentDomain.BaseDirectory, Dll);
+                    string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Dll);
                     return File.Exists(path);
                 }
                 catch { return false; }

@@ -266,7 +266,7 @@ namespace FenbeTix
                 if (page < 1 || page > document.PageCount) throw new InvalidDataException("页码超出 PDF 范围。");
                 PdfPageInfo info = document.GetPageInfo(page - 1);
                 token.ThrowIfCancellationRequested();
-                System.Windows.Media.Imaging.BitmapSource bitmap = document.RenderPage(page - 1, width);
+                BitmapSource bitmap = document.RenderPage(page - 1, width);
                 token.ThrowIfCancellationRequested();
                 SavePng(bitmap, target);
                 return new PdfRunResult { Success = true, PageCount = document.PageCount, PageWidth = info.Width * 96d / 72d, PageHeight = info.Height * 96d / 72d, PageFile = target };
@@ -281,22 +281,22 @@ namespace FenbeTix
                 if (page < 1 || page > document.PageCount) throw new InvalidDataException("页码超出 PDF 范围。");
                 PdfPageInfo info = document.GetPageInfo(page - 1);
                 token.ThrowIfCancellationRequested();
-                System.Windows.Media.Imaging.BitmapSource bitmap = document.RenderPage(page - 1, width);
+                BitmapSource bitmap = document.RenderPage(page - 1, width);
                 token.ThrowIfCancellationRequested();
                 SavePng(bitmap, target);
                 return new PdfRunResult { Success = true, PageCount = document.PageCount, PageWidth = info.Width, PageHeight = info.Height, PageFile = target };
             }
         }
 
-        private static void SavePng(System.Windows.Media.Imaging.BitmapSource bitmap, string target)
+        private static void SavePng(BitmapSource bitmap, string target)
         {
             string directory = Path.GetDirectoryName(target);
             if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
             // Encoding goes to a ".tmp" file first, so a reader that checks for the target never
             // sees a half-written PNG.
             string partial = target + ".tmp";
-            System.Windows.Media.Imaging.PngBitmapEncoder encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
-            encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));
+            PngBitmapEncoder encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(bitmap));
             using (FileStream stream = new FileStream(partial, FileMode.Create, FileAccess.Write)) encoder.Save(stream);
             // File.Move on .NET Framework fails when the destination exists, so the old file is
             // deleted first.
@@ -323,8 +323,8 @@ namespace FenbeTix
                         string[] p = line.Substring(5).Split(new char[] { '|' });
                         if (p.Length == 2)
                         {
-                            double.TryParse(p[0], System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out result.PageWidth);
-                            double.TryParse(p[1], System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out result.PageHeight);
+                            double.TryParse(p[0], NumberStyles.Float, CultureInfo.InvariantCulture, out result.PageWidth);
+                            double.TryParse(p[1], NumberStyles.Float, CultureInfo.InvariantCulture, out result.PageHeight);
                         }
                     }
                 }
@@ -369,7 +369,7 @@ namespace FenbeTix
                                 string target = PdfService.PageFile(pdfPath, p, width);
                                 if (!File.Exists(target) || new FileInfo(target).Length == 0)
                                 {
-                            System.Windows.Media.Imaging.BitmapSource bitmap = document.RenderPage(p - 1, width);
+                                    BitmapSource bitmap = document.RenderPage(p - 1, width);
                                     PdfService.SavePng(bitmap, target);
                                 }
                                 // onPage is called from the worker thread for cached and new pages
@@ -398,7 +398,7 @@ namespace FenbeTix
                                 string target = PdfService.PageFile(pdfPath, p, width);
                                 if (!File.Exists(target) || new FileInfo(target).Length == 0)
                                 {
-                                    System.Windows.Media.Imaging.BitmapSource bitmap = document.RenderPage(p - 1, width);
+                                    BitmapSource bitmap = document.RenderPage(p - 1, width);
                                     PdfService.SavePng(bitmap, target);
                                 }
                                 if (onPage != null) onPage(p, target);

@@ -2079,7 +2079,7 @@ namespace FenbeTix
             if (bmp == null) return;
             try
             {
-                var dialog = new System.Windows.Controls.PrintDialog();
+                var dialog = new PrintDialog();
                 if (dialog.ShowDialog() != true) return;
                 double areaW = dialog.PrintableAreaWidth;
                 double areaH = dialog.PrintableAreaHeight;
@@ -2236,7 +2236,7 @@ namespace FenbeTix
         {
             try
             {
-                string exe = System.Reflection.Assembly.GetExecutingAssembly().Location;
+                string exe = Assembly.GetExecutingAssembly().Location;
                 string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                 string shortcut = Path.Combine(desktop, "丁丁看图.lnk");
                 Installer.CreateShortcut(shortcut, exe);
