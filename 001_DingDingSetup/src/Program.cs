@@ -217,8 +217,7 @@ internal sealed class InstallForm : Form
     {
         // The install runs off the UI thread so the marquee bar keeps animating. Finish is
         // marshalled back with BeginInvoke because it touches the form.
-        var task = System.Threading.Tasks.Task.Run(() => Program.Install());
-        task.ContinueWith(t =>
+        System.Threading.Tasks.Task.Run(() => Program.Install()).ContinueWith(t =>
         {
             InstallResult result;
             // t.Result rethrows a faulted task as an AggregateException. Install already catches

@@ -348,9 +348,8 @@ namespace FenbeTix
                                 bitmap.Freeze();
                             }
                             string extension = ExtensionFor(format);
-                            string folder = output;
                             string baseName = Path.GetFileNameWithoutExtension(item.Path);
-                            string target = Path.Combine(folder, baseName + extension);
+                            string target = Path.Combine(output, baseName + extension);
                             // Without overwrite, free names are tried in order. If photo.png
                             // exists, photo_1.png is tried, then photo_2.png, and so on. Two
                             // inputs with the same base name from different folders therefore both
@@ -359,7 +358,7 @@ namespace FenbeTix
                             if (!overwrite && File.Exists(target))
                             {
                                 int suffix = 1;
-                                do { target = Path.Combine(folder, baseName + "_" + suffix + extension); suffix++; } while (File.Exists(target));
+                                do { target = Path.Combine(output, baseName + "_" + suffix + extension); suffix++; } while (File.Exists(target));
                             }
                             SaveBitmap(bitmap, target, format);
                         }

@@ -119,7 +119,6 @@ namespace FenbeTix
             // Values 2 to 8 are the EXIF flip and rotate cases; every other value returns the
             // source unchanged.
             if (orientation <= 1 || orientation > 8) return src;
-            Transform t;
             var tg = new TransformGroup();
             switch (orientation)
             {
@@ -136,8 +135,7 @@ namespace FenbeTix
                 case 8: tg.Children.Add(new RotateTransform(270)); break;
                 default: return src;
             }
-            t = tg;
-            var b = new TransformedBitmap(src, t);
+            var b = new TransformedBitmap(src, tg);
             b.Freeze();
             return b;
         }
@@ -438,7 +436,7 @@ namespace FenbeTix
                     byte r = (byte)(((w >> 10) & 0x1F) * 255 / 31);
                     byte g = (byte)(((w >> 5) & 0x1F) * 255 / 31);
                     byte b = (byte)((w & 0x1F) * 255 / 31);
-                    px[o] = b; px[o + 1] = g; px[o + 2] = r; px[o + 3] = (w & 0x8000) != 0 ? (byte)255 : (byte)255;
+                    px[o] = b; px[o + 1] = g; px[o + 2] = r; px[o + 3] = 255;
                 }
                 else
                 {

@@ -954,8 +954,7 @@ namespace FenbeTix
         {
             BitmapSource src = _isPdf ? _pdfPageBitmap : (_loaded != null ? _loaded.Bitmap : null);
             if (src == null) return;
-            BitmapSource transformed = ApplyUserTransform(src);
-            _mainImage.Source = transformed;
+            _mainImage.Source = ApplyUserTransform(src);
             UpdateImageSize();
             if (_fitMode) ApplyFit(_fitWidth);
             else ClampTranslate();
@@ -2031,8 +2030,7 @@ namespace FenbeTix
                         // JPEG has no alpha channel, so the bitmap is converted to 24-bit BGR
                         // first.
                         target = new FormatConvertedBitmap(bmp, PixelFormats.Bgr24, null, 0);
-                        var jpg = new JpegBitmapEncoder { QualityLevel = 92 };
-                        encoder = jpg;
+                        encoder = new JpegBitmapEncoder { QualityLevel = 92 };
                         break;
                     case ".bmp":
                         encoder = new BmpBitmapEncoder();
