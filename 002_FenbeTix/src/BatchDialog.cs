@@ -324,7 +324,7 @@ namespace FenbeTix
                 // "path：message" line per failed file.
                 List<string> failures = await Task.Run(delegate
                 {
-                    List<string> bag = new List<string>();
+                    List<string> failed = new List<string>();
                     for (int index = 0; index < files.Count; index++)
                     {
                         // Cancellation is checked only between files, so the file being converted
@@ -362,7 +362,7 @@ namespace FenbeTix
                             }
                             SaveBitmap(bitmap, target, format);
                         }
-                        catch (Exception exception) { bag.Add(item.Path + "：" + exception.Message); }
+                        catch (Exception exception) { failed.Add(item.Path + "：" + exception.Message); }
                         // This is a fresh local on each pass, so every queued progress update
                         // shows its own count rather than the loop's final index.
                         int completed = index + 1;
@@ -375,7 +375,7 @@ namespace FenbeTix
                             _status.Text = "已完成 " + completed + " / " + files.Count;
                         }), System.Windows.Threading.DispatcherPriority.Normal);
                     }
-                    return bag;
+                    return failed;
                 }, token);
                 // This count includes files that failed. The failures are reported separately in
                 // the summary.

@@ -26,7 +26,7 @@ namespace FenbeTix
         public string Detail { get; set; }    // 尺寸 / 大小 / 页码区间
         public string Badge { get; set; }     // 左下角标记：GIF / PDF
         public bool IsPdfPage { get; set; }
-        public int PageIndex { get; set; }    // 0 基
+        public int PageNumber { get; set; }   // 页码，从 1 开始
 
         public ImageSource Thumbnail
         {

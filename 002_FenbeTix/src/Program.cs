@@ -747,7 +747,7 @@ namespace FenbeTix
             if (_thumbs == null || _thumbs.Count == 0) return;
             int index = -1;
             if (_thumbsMode == "pdf" && _isPdf)
-                index = _thumbs.FindIndex(t => t.IsPdfPage && t.PageIndex == _pdfPage);
+                index = _thumbs.FindIndex(t => t.IsPdfPage && t.PageNumber == _pdfPage);
             else
                 index = _thumbs.FindIndex(t => string.Equals(t.FullPath, _currentPath, StringComparison.OrdinalIgnoreCase));
             if (index < 0) return;
@@ -766,7 +766,7 @@ namespace FenbeTix
             if (item == null) return;
             if (item.IsPdfPage)
             {
-                if (_isPdf) await SetPdfPageAsync(item.PageIndex, true);
+                if (_isPdf) await SetPdfPageAsync(item.PageNumber, true);
                 return;
             }
             int index = _files.FindIndex(p => string.Equals(p, item.FullPath, StringComparison.OrdinalIgnoreCase));
@@ -1743,7 +1743,7 @@ namespace FenbeTix
                     Detail = "PDF 页面",
                     Badge = "PDF",
                     IsPdfPage = true,
-                    PageIndex = i,
+                    PageNumber = i,
                     FullPath = _currentPath,
                 });
             }
@@ -1770,7 +1770,7 @@ namespace FenbeTix
             // new render starts.
             for (int i = 0; i < items.Count; i++)
             {
-                string f = PdfService.PageFile(path, items[i].PageIndex, width);
+                string f = PdfService.PageFile(path, items[i].PageNumber, width);
                 if (File.Exists(f))
                 {
                     try { items[i].Thumbnail = LoadBitmapFile(f); } catch { }
@@ -1783,7 +1783,7 @@ namespace FenbeTix
                     // Callbacks from an older document, or arriving after a switch to an image,
                     // are ignored.
                     if (cts.IsCancellationRequested || !_isPdf) return;
-                    var item = items.FirstOrDefault(t => t.PageIndex == page);
+                    var item = items.FirstOrDefault(t => t.PageNumber == page);
                     if (item != null)
                     {
                         try { item.Thumbnail = LoadBitmapFile(file); item.Detail = "已渲染"; }
@@ -1816,7 +1816,7 @@ namespace FenbeTix
             }
             // Separate counter for page renders: a later page request makes this one's result
             // stale even when the file stays the same.
-            var token = ++_pdfRenderPageVersion;
+            var renderVersion = ++_pdfRenderPageVersion;
             _pdfPage = page;
             UpdatePdfLabels();
             SelectCurrentThumb();
@@ -1833,13 +1833,13 @@ namespace FenbeTix
                     PdfRunResult res = await PdfService.RenderPageAsync(_currentPath, page, _pdfWidth, _pdfCts.Token);
                     // Checked again after the render await; a newer page request or a switch away
                     // from PDF drops this bitmap.
-                    if (token != _pdfRenderPageVersion || !_isPdf) return;
+                    if (renderVersion != _pdfRenderPageVersion || !_isPdf) return;
                     if (!res.Success) throw new InvalidDataException(res.Error ?? "渲染失败");
                     bmp = LoadBitmapFile(res.PageFile);
                 }
                 // Repeated after the cached branch too, so both paths honour the same staleness
                 // rule before touching the view.
-                if (token != _pdfRenderPageVersion || !_isPdf) return;
+                if (renderVersion != _pdfRenderPageVersion || !_isPdf) return;
                 _pdfPageBitmap = bmp;
                 _pdfBitmapWidth = _pdfWidth;
                 _mainImage.Source = bmp;
